@@ -11,106 +11,12 @@ using ZendeZo.Core;
 
 namespace ZendeZo.AutoCAD;
 
-public class Commands
+public partial class Commands
 {
-    internal static readonly ZendeZoClient Client = new("AutoCAD");
+    /// <summary>Progress lines from the worker thread, printed by the main thread.</summary>
     private static readonly ConcurrentQueue<string> Lines = new();
 
     private static Editor Ed => DBApplication.DocumentManager.MdiActiveDocument.Editor;
-
-    // ------------------------------------------------------------------ commands
-
-    [CommandMethod("ZENDEZO", "ZENDEZO", "ZENDEZO", CommandFlags.Modal)]
-    public void ZendeZo()
-    {
-        using var form = new DraftForm(DefaultUnits());
-        if (DBApplication.ShowModalDialog(form) != WinForms.DialogResult.OK) return;
-        Run(form.Brief, form.ImagePath, form.Units);
-    }
-
-    [CommandMethod("ZENDEZO", "SKETCH2CAD", "SKETCH2CAD", CommandFlags.Modal)]
-    public void Sketch2Cad() => FromImage();
-
-    [CommandMethod("ZENDEZO", "IMAGE2DWG", "IMAGE2DWG", CommandFlags.Modal)]
-    public void Image2Dwg() => FromImage();
-
-    private void FromImage()
-    {
-        var pick = new PromptOpenFileOptions("Select a sketch, photo or image of a floor plan")
-        {
-            Filter = "Images (*.png;*.jpg;*.jpeg;*.webp;*.heic;*.bmp)|*.png;*.jpg;*.jpeg;*.webp;*.heic;*.bmp|All files (*.*)|*.*",
-            DialogCaption = "ZendeZo: pick a sketch or plan image"
-        };
-        var path = Ed.GetFileNameForOpen(pick);
-        if (path.Status != PromptStatus.OK) return;
-
-        var extra = Ed.GetString(new PromptStringOptions(
-            "\nAnything the drafter should know (sizes, rooms, wall thickness)? <Enter for none>: ")
-        { AllowSpaces = true });
-        if (extra.Status != PromptStatus.OK) return;
-
-        Run(extra.StringResult, path.StringResult, DefaultUnits());
-    }
-
-    [CommandMethod("ZENDEZO", "AIPLAN", "AIPLAN", CommandFlags.Modal)]
-    public void AiPlan() => FromText();
-
-    [CommandMethod("ZENDEZO", "TEXT2CAD", "TEXT2CAD", CommandFlags.Modal)]
-    public void Text2Cad() => FromText();
-
-    private void FromText()
-    {
-        var o = new PromptStringOptions(
-            "\nDescribe the building (e.g. \"3-bedroom bungalow 12 x 9 m, open kitchen, 2 baths\"): ")
-        { AllowSpaces = true };
-        var r = Ed.GetString(o);
-        if (r.Status != PromptStatus.OK || string.IsNullOrWhiteSpace(r.StringResult)) return;
-        Run(r.StringResult, null, DefaultUnits());
-    }
-
-    [CommandMethod("ZENDEZO", "ZENDEZOOPEN", "ZENDEZOOPEN", CommandFlags.Modal)]
-    public void Open()
-    {
-        if (!EnsureSignedIn()) return;
-        var sessions = Pump(Client.SessionsAsync(), "Loading your projects");
-        if (sessions == null) return;
-        if (sessions.Count == 0) { Ed.WriteMessage("\nNo drawings in your ZendeZo account yet. Use SKETCH2CAD or AIPLAN."); return; }
-        // Only the first 20 projects are listed, so the number picked indexes this short list.
-        var shown = sessions.Take(20).ToList();
-        for (var i = 0; i < shown.Count; i++)
-            Ed.WriteMessage($"\n  {i + 1,2}. {MiniJson.Str(shown[i], "title") ?? "Untitled"}  (v{MiniJson.Num(shown[i], "versions")})");
-        var pick = Ed.GetInteger(new PromptIntegerOptions($"\nProject to insert [1-{shown.Count}]: ")
-        { LowerLimit = 1, UpperLimit = shown.Count, DefaultValue = 1, UseDefaultValue = true });
-        if (pick.Status != PromptStatus.OK) return;
-        var s = shown[pick.Value - 1];
-        // The list entry supplies id, title and version; they are used as read, with no null
-        // check.
-        Insert(MiniJson.Str(s, "id")!, MiniJson.Str(s, "title")!, (int)MiniJson.Num(s, "versions"));
-    }
-
-    [CommandMethod("ZENDEZO", "ZENDEZOLOGIN", "ZENDEZOLOGIN", CommandFlags.Modal)]
-    public void Login()
-    {
-        var task = SignIn();
-        // Pump returns null on failure or Escape, so the email is shown only after the sign-in has
-        // finished.
-        if (Pump(task, "Waiting for you to sign in in your browser (up to 5 minutes)") != null)
-            Ed.WriteMessage("\nSigned in to ZendeZo as " + Client.Email + ".");
-    }
-
-    [CommandMethod("ZENDEZO", "ZENDEZOLOGOUT", "ZENDEZOLOGOUT", CommandFlags.Modal)]
-    public void Logout()
-    {
-        Client.SignOut();
-        Ed.WriteMessage("\nSigned out of ZendeZo on this computer.");
-    }
-
-    [CommandMethod("ZENDEZO", "ZENDEZOWEB", "ZENDEZOWEB", CommandFlags.Modal)]
-    public void Web()
-    {
-        var url = Pump(Client.ResolveBaseAsync(), null);
-        if (url != null) ZendeZoClient.OpenUrl(url);
-    }
 
     // --------------------------------------------------------------- plumbing
 

@@ -14,6 +14,7 @@ public class ZendeZoApp : IExtensionApplication
         // AutoCAD from loading the add-in.
         try
         {
+            // MdiActiveDocument can be null at startup, so the greeting is simply skipped then.
             Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage(
                 "\nPlan Chat AI drafter loaded. Commands: SKETCH2CAD (image to DWG), AIPLAN (text to CAD), "
                 + "ZENDEZO (dialog), ZENDEZOOPEN (insert a project).\n");
