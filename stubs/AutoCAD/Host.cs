@@ -99,7 +99,7 @@ public static class Host
     {
         string F(double v) => v.ToString("0.###", CultureInfo.InvariantCulture);
         var sb = new StringBuilder("\nDrawing, units " + db.Insunits + ":");
-        foreach (var block in db.Blocks.Records.Values)
+        foreach (var block in db.Blocks.Records.Values.OrderBy(b => b == db.ModelSpace))
         {
             sb.Append(block == db.ModelSpace ? "\nModel space:" : "\nBlock " + block.Name + ":");
             foreach (var r in block.Entities.OfType<BlockReference>())

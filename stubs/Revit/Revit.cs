@@ -7,6 +7,8 @@ using System.Globalization;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("ZendeZo.Tests")]
+
 namespace Autodesk.Revit.Attributes
 {
     public enum TransactionMode { Manual }
