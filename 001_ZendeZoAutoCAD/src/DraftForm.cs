@@ -108,6 +108,8 @@ namespace ZendeZo.AutoCAD
             };
             // The preview is disposed so the cleared file is no longer held open.
             clear.Click += (s, e) => { image.Text = ""; preview.Image?.Dispose(); preview.Image = null; };
+            // The PictureBox does not dispose its image, so the form releases the picked file with itself.
+            Disposed += (s, e) => preview.Image?.Dispose();
             signin.LinkClicked += (s, e) =>
             {
                 // This blocks the UI thread until the base address is resolved. Any failure is
