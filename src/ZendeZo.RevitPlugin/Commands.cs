@@ -17,7 +17,7 @@ namespace ZendeZo.RevitPlugin
 
             var sessions = Flow.Wait(
                 "Loading your projects",
-                async log => await Flow.C.SessionsAsync().ConfigureAwait(false));
+                async log => await Flow.Client.SessionsAsync().ConfigureAwait(false));
             // A null result means loading did not finish, which is reported as a failure rather
             // than a cancel.
             if (sessions == null) return Result.Failed;
@@ -74,7 +74,7 @@ namespace ZendeZo.RevitPlugin
         {
             var url = Flow.Wait(
                 "Opening ZendeZo",
-                async log => await Flow.C.ResolveBaseAsync().ConfigureAwait(false));
+                async log => await Flow.Client.ResolveBaseAsync().ConfigureAwait(false));
             // With no resolved address nothing opens, but the command still reports success.
             if (url != null) ZendeZoClient.OpenUrl(url);
             return Result.Succeeded;
@@ -89,9 +89,9 @@ namespace ZendeZo.RevitPlugin
         {
             // Signing out first makes the sign-in prompt appear even when a session already
             // exists.
-            Flow.C.SignOut();               // force a fresh sign-in
+            Flow.Client.SignOut();               // force a fresh sign-in
             if (!Flow.EnsureSignedIn()) return Result.Cancelled;
-            Flow.Alert("Signed in to ZendeZo as " + Flow.C.Email);
+            Flow.Alert("Signed in to ZendeZo as " + Flow.Client.Email);
             return Result.Succeeded;
         }
     }
@@ -102,7 +102,7 @@ namespace ZendeZo.RevitPlugin
     {
         public Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
         {
-            Flow.C.SignOut();
+            Flow.Client.SignOut();
             Flow.Alert("Signed out of ZendeZo on this computer.");
             return Result.Succeeded;
         }

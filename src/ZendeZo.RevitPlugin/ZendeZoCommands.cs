@@ -9,11 +9,11 @@ namespace ZendeZo.RevitPlugin;
 
 internal static class Flow
 {
-    internal static readonly ZendeZoClient C = new("Revit");
+    internal static readonly ZendeZoClient Client = new("Revit");
     /// <summary>
     /// Drawing coordinates arrive in meters; Revit's internal length unit is feet.
     /// </summary>
-    private const double M = 3.280839895;     // meters → feet
+    private const double FeetPerMeter = 3.280839895;     // meters → feet
 
     public static void Alert(string msg) => TaskDialog.Show("ZendeZo", msg);
 
@@ -34,9 +34,9 @@ internal static class Flow
         var outcome = Wait("The AI drafter is drawing your plan (1 to 4 minutes)", async log =>
         {
             log(image != null ? "Sending " + Path.GetFileName(image) + "..." : "Sending your brief...");
-            var started = await C.StartDraftAsync(brief, image, units).ConfigureAwait(false);
+            var started = await Client.StartDraftAsync(brief, image, units).ConfigureAwait(false);
             if (started.Trial) log("This is your free design.");
-            return await C.WaitAsync(started.Id, log).ConfigureAwait(false);
+            return await Client.WaitAsync(started.Id, log).ConfigureAwait(false);
         });
         // Wait has already shown any error, so a null outcome needs no further message here.
         if (outcome is null) return Result.Cancelled;             // closed, stopped, or failed
@@ -75,12 +75,12 @@ internal static class Flow
         string? file = null;
         var ok = Wait("Downloading the drawing", async log =>
         {
-            if (walls) model = await C.ModelAsync(id).ConfigureAwait(false);
+            if (walls) model = await Client.ModelAsync(id).ConfigureAwait(false);
             if (dwg)
             {
                 var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "ZendeZo");
                 var path = Path.Combine(dir, Safe(title) + "-v" + version + ".dwg");
-                try { await C.DownloadAsync(id, "plan.dwg", path).ConfigureAwait(false); file = path; }
+                try { await Client.DownloadAsync(id, "plan.dwg", path).ConfigureAwait(false); file = path; }
                 catch (PaywallException pe) { log(pe.Message); }      // CAD export is a paid feature
             }
             return "ok";
@@ -116,7 +116,7 @@ internal static class Flow
         var types = new FilteredElementCollector(doc).OfClass(typeof(WallType)).Cast<WallType>().Where(w => w.Kind == WallKind.Basic).ToList();
         // Each point is [x, y] in meters, scaled to feet and shifted by the picked origin; (2, 3)
         // with at = 0 gives (6.56, 9.84) ft.
-        XYZ P(List<object> pt) => new XYZ(MiniJson.Num(pt, 0) * M, MiniJson.Num(pt, 1) * M, 0) + at;
+        XYZ PlanPoint(List<object> pt) => new XYZ(MiniJson.Num(pt, 0) * FeetPerMeter, MiniJson.Num(pt, 1) * FeetPerMeter, 0) + at;
         var doorType = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Doors).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().FirstOrDefault();
         var winType = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Windows).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>().FirstOrDefault();
         // A family symbol must be active before instances can be created from it.
@@ -128,13 +128,13 @@ internal static class Flow
         var wallList = MiniJson.Arr(m, "walls")?.OfType<Dictionary<string, object?>>().ToList() ?? new List<Dictionary<string, object?>>();
         foreach (var w in wallList)
         {
-            var a = P(MiniJson.Arr(w, "a")!); var b = P(MiniJson.Arr(w, "b")!);
+            var a = PlanPoint(MiniJson.Arr(w, "a")!); var b = PlanPoint(MiniJson.Arr(w, "b")!);
             // Openings refer to walls by index in the model's wall list, so a null placeholder
             // keeps walls[i] matching list[i].
             if (a.DistanceTo(b) < 0.05)                 // skip collapsed walls, keep the indices aligned
             { walls.Add(null!); continue; }
             // Thickness defaults to 0.15 m; the basic wall type with the nearest width is used.
-            double th = MiniJson.Num(w, "t", 0.15) * M;
+            double th = MiniJson.Num(w, "t", 0.15) * FeetPerMeter;
             var wt = types.OrderBy(x => Math.Abs(x.Width - th)).FirstOrDefault();
             Wall wall = wt != null
                 ? Wall.Create(doc, Line.CreateBound(a, b), wt.Id, level.Id, 8.8582677165 /* 2.7 m */, 0, false, false)
@@ -151,11 +151,11 @@ internal static class Flow
             // Openings with no wall index, an index out of range, or a skipped wall are dropped.
             if (wi < 0 || wi >= list.Count || walls[wi] == null) continue;
             var wall = walls[wi];
-            var a = P(MiniJson.Arr(list[wi], "a")!); var b = P(MiniJson.Arr(list[wi], "b")!);
+            var a = PlanPoint(MiniJson.Arr(list[wi], "a")!); var b = PlanPoint(MiniJson.Arr(list[wi], "b")!);
             var dir = (b - a).Normalize();
             // s0 and s1 are distances along the wall from point a; the door or window is centred
             // between them, for example s0 = 1, s1 = 2 gives 1.5 m from a.
-            double s0 = MiniJson.Num(o, "s0") * M, s1 = MiniJson.Num(o, "s1") * M;
+            double s0 = MiniJson.Num(o, "s0") * FeetPerMeter, s1 = MiniJson.Num(o, "s1") * FeetPerMeter;
             var mid = a + dir * ((s0 + s1) / 2);
             // An opening with no kind is treated as a door.
             var kind = MiniJson.Str(o, "kind") ?? "door";
@@ -186,14 +186,14 @@ internal static class Flow
     /// <summary>If not signed in, completes the browser sign-in here and reports whether it succeeded.</summary>
     public static bool EnsureSignedIn()
     {
-        if (C.SignedIn) return true;
+        if (Client.SignedIn) return true;
         var r = Wait("Sign in to ZendeZo in your browser, then click \"Continue in Revit\".", async log =>
         {
             log("Your browser opens on the ZendeZo sign-in page (waiting up to 5 minutes).");
-            await C.SignInAsync().ConfigureAwait(false);
+            await Client.SignInAsync().ConfigureAwait(false);
             // The empty string keeps the result non-null, so a sign-in without an email still
             // counts as success.
-            return C.Email ?? "";
+            return Client.Email ?? "";
         });
         return r != null;
     }
@@ -217,7 +217,7 @@ internal static class Flow
         if (win.Error is { } ex)
         {
             // A 401 clears the stored sign-in so the next command asks the user to sign in again.
-            if (ex is ZendeZoException pe && pe.Status == 401) C.SignOut();
+            if (ex is ZendeZoException pe && pe.Status == 401) Client.SignOut();
             Alert(ex is ZendeZoException p ? p.Message : "Something went wrong: " + ex.Message);
             // A 402 opens the pricing page after the message is shown.
             if (ex is ZendeZoException pc && pc.Status == 402) ZendeZoClient.OpenUrl("https://zendezo.example/pricing");
