@@ -4,7 +4,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
-using DBApplication = Autodesk.AutoCAD.ApplicationServices.Application;
+using AcadApplication = Autodesk.AutoCAD.ApplicationServices.Application;
 using DwgDatabase = Autodesk.AutoCAD.DatabaseServices.Database;
 using WinForms = System.Windows.Forms;
 using ZendeZo.Core;
@@ -16,7 +16,7 @@ public partial class Commands
     /// <summary>Progress lines from the worker thread, printed by the main thread.</summary>
     private static readonly ConcurrentQueue<string> Lines = new();
 
-    private static Editor Ed => DBApplication.DocumentManager.MdiActiveDocument.Editor;
+    private static Editor Ed => AcadApplication.DocumentManager.MdiActiveDocument.Editor;
 
     // --------------------------------------------------------------- plumbing
 
@@ -87,7 +87,7 @@ public partial class Commands
     /// </summary>
     private static void Insert(string id, string title, int version)
     {
-        var doc = DBApplication.DocumentManager.MdiActiveDocument;
+        var doc = AcadApplication.DocumentManager.MdiActiveDocument;
         var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "ZendeZo");
         // Title and version go into the file name, so a newer version saves next to older ones
         // instead of replacing them.
@@ -158,7 +158,7 @@ public partial class Commands
         var point = ins.Status == PromptStatus.OK ? ins.Value : Point3d.Origin;
 
         // The downloaded drawing is in metres; scale it to this drawing's units.
-        double f = MetresTo(db.Insunits);
+        double scale = MetresTo(db.Insunits);
 
         var explode = Ed.GetKeywords(new PromptKeywordOptions(
             "\nExplode into editable entities? [Yes/No] <No>: ", "Yes No") { AllowNone = true });
@@ -170,7 +170,7 @@ public partial class Commands
         using (var tr = db.TransactionManager.StartTransaction())
         {
             var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
-            var br = new BlockReference(point, blockId) { ScaleFactors = new Scale3d(f) };
+            var br = new BlockReference(point, blockId) { ScaleFactors = new Scale3d(scale) };
             space.AppendEntity(br);
             tr.AddNewlyCreatedDBObject(br, true);
             if (doExplode)
@@ -234,7 +234,7 @@ public partial class Commands
     private static void Progress(string line) => Lines.Enqueue(line);
 
     private static void Alert(string msg) =>
-        DBApplication.ShowAlertDialog("ZendeZo\n\n" + msg);
+        AcadApplication.ShowAlertDialog("ZendeZo\n\n" + msg);
 
     /// <summary>
     /// Waits for the task on the UI thread while staying responsive: window messages are

@@ -82,8 +82,8 @@ namespace ZendeZo.AutoCAD
             var buttons = new System.Windows.Forms.FlowLayoutPanel { Dock = System.Windows.Forms.DockStyle.Bottom, FlowDirection = System.Windows.Forms.FlowDirection.RightToLeft, Height = 40 };
             var draw = new System.Windows.Forms.Button { Text = "Draw plan", Width = 110, Height = 30, DialogResult = System.Windows.Forms.DialogResult.OK };
             var cancel = new System.Windows.Forms.Button { Text = "Cancel", Width = 90, Height = 30, DialogResult = System.Windows.Forms.DialogResult.Cancel };
-            var signin = new System.Windows.Forms.LinkLabel { Text = "Open ZendeZo in the browser", AutoSize = true, Padding = new System.Windows.Forms.Padding(0, 8, 40, 0) };
-            buttons.Controls.Add(draw); buttons.Controls.Add(cancel); buttons.Controls.Add(signin);
+            var webLink = new System.Windows.Forms.LinkLabel { Text = "Open ZendeZo in the browser", AutoSize = true, Padding = new System.Windows.Forms.Padding(0, 8, 40, 0) };
+            buttons.Controls.Add(draw); buttons.Controls.Add(cancel); buttons.Controls.Add(webLink);
             // With no accept button, Enter does not close the dialog, so the plan is only
             // submitted by clicking Draw plan.
             this.AcceptButton = null;
@@ -110,7 +110,7 @@ namespace ZendeZo.AutoCAD
             clear.Click += (s, e) => { image.Text = ""; preview.Image?.Dispose(); preview.Image = null; };
             // The PictureBox does not dispose its image, so the form releases the picked file with itself.
             Disposed += (s, e) => preview.Image?.Dispose();
-            signin.LinkClicked += (s, e) =>
+            webLink.LinkClicked += (s, e) =>
             {
                 // This blocks the UI thread until the base address is resolved. Any failure is
                 // swallowed, so the link then simply does nothing.
