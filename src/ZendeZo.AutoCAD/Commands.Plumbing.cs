@@ -30,8 +30,7 @@ public partial class Commands
     {
         if (Client.SignedIn) return true;
         Ed.WriteMessage("\nSign in to ZendeZo: your browser opens. Sign in there and click \"Continue in AutoCAD\".");
-        var task = SignIn();
-        return Pump(task, "Waiting for you to sign in in your browser (up to 5 minutes)") != null;
+        return Pump(SignIn(), "Waiting for you to sign in in your browser (up to 5 minutes)") != null;
     }
 
     private static string DefaultUnits()

@@ -56,14 +56,13 @@ namespace ZendeZo.AutoCAD
 
         private static RibbonButton Button(string text, string command, string icon, string tip)
         {
-            var b = new RibbonButton
+            return new RibbonButton
             {
                 Text = text, ShowText = true, ShowImage = true,
                 Size = RibbonItemSize.Large, Orientation = System.Windows.Controls.Orientation.Vertical,
                 LargeImage = Image(icon + "32"), Image = Image(icon + "16"), ToolTip = tip,
                 CommandParameter = command, CommandHandler = new Run(),
             };
-            return b;
         }
 
         private static System.Windows.Media.Imaging.BitmapImage Image(string name)

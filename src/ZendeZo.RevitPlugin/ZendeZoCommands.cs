@@ -130,7 +130,7 @@ internal static class Flow
         {
             var a = PlanPoint(MiniJson.Arr(w, "a")!); var b = PlanPoint(MiniJson.Arr(w, "b")!);
             // Openings refer to walls by index in the model's wall list, so a null placeholder
-            // keeps walls[i] matching list[i].
+            // keeps walls[i] matching wallList[i].
             if (a.DistanceTo(b) < 0.05)                 // skip collapsed walls, keep the indices aligned
             { walls.Add(null!); continue; }
             // Thickness defaults to 0.15 m; the basic wall type with the nearest width is used.
@@ -144,14 +144,13 @@ internal static class Flow
         }
         // Regenerated so the new walls have geometry before doors and windows are hosted on them.
         doc.Regenerate();
-        var list = wallList;
         foreach (var o in MiniJson.Arr(m, "openings")?.OfType<Dictionary<string, object?>>() ?? new List<Dictionary<string, object?>>())
         {
             int wi = (int)MiniJson.Num(o, "wall", -1);
             // Openings with no wall index, an index out of range, or a skipped wall are dropped.
-            if (wi < 0 || wi >= list.Count || walls[wi] == null) continue;
+            if (wi < 0 || wi >= wallList.Count || walls[wi] == null) continue;
             var wall = walls[wi];
-            var a = PlanPoint(MiniJson.Arr(list[wi], "a")!); var b = PlanPoint(MiniJson.Arr(list[wi], "b")!);
+            var a = PlanPoint(MiniJson.Arr(wallList[wi], "a")!); var b = PlanPoint(MiniJson.Arr(wallList[wi], "b")!);
             var dir = (b - a).Normalize();
             // s0 and s1 are distances along the wall from point a; the door or window is centred
             // between them, for example s0 = 1, s1 = 2 gives 1.5 m from a.
